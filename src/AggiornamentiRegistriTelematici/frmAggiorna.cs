@@ -183,7 +183,7 @@ namespace AggiornamentiRegistriTelematici
                     {
                         try
                         {
-                            string[] files = System.IO.Directory.GetFiles(cartsorg, fi.Name, System.IO.SearchOption.AllDirectories);
+                            string[] files = System.IO.Directory.GetFiles(cartsorg, fi.Name, cartsorg == CartellaInstallazioneProdotto ? System.IO.SearchOption.TopDirectoryOnly : System.IO.SearchOption.AllDirectories);
                             foreach (string s in files)
                             {
                                 // Skips the patch file itself in case the patch folder sits inside
