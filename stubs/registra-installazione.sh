@@ -5,6 +5,6 @@
 # the path with '|' for each separator, case kept.
 # Use: sh stubs/registra-installazione.sh /percorso/completo/Prodotto.exe
 set -e
-chiave="${MONO_REGISTRY_PATH:-/etc/mono/registry}/ClassesRoot/installer/assemblies"
+chiave=/etc/mono/registry/ClassesRoot/installer/assemblies
 mkdir -p "$chiave"
 [ -z "$1" ] || mkdir -p "$chiave/$(printf '%s' "$1" | tr / '|')"
