@@ -169,6 +169,8 @@ namespace AggiornamentiRegistriTelematici
             string dirpath = z.Name;
             dirpath = dir + "\\" + sottocartella;
             DirectoryInfo x = new DirectoryInfo(dirpath);
+            if (!x.Exists)
+                return;
             
             //copia tutti i file nelle sottocartelle
             foreach (FileInfo fi in x.GetFiles("*.*"))
@@ -205,8 +207,9 @@ namespace AggiornamentiRegistriTelematici
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Log("NON AGGIORNATO file->" + fi.FullName + " ERRORE " + ex.Message);
                 }
             }
         }
@@ -223,7 +226,7 @@ namespace AggiornamentiRegistriTelematici
             string NomeFile;
             using (var Key = Registry.ClassesRoot.OpenSubKey("Installer\\Assemblies"))
             {
-                foreach (var subkeyname in Key.GetSubKeyNames())
+                foreach (var subkeyname in Key?.GetSubKeyNames() ?? new string[0])
                 {
                     if (subkeyname.Contains(NomeEseguibileInstallato))
                     {
@@ -277,6 +280,8 @@ namespace AggiornamentiRegistriTelematici
             
             dir = dir + "\\" + sottocartella;
             DirectoryInfo x = new DirectoryInfo(dir);
+            if (!x.Exists)
+                return;
             CopiaTuttiFileDaCartellaPrincipaleFix(x, CartellaInstallazioneProdotto);
         }
         /// <summary>

@@ -62,6 +62,17 @@ namespace AggiornamentiFix.Tests
             Assert.Equal(a.Predefinita, FrmAggiorna.getCartellaInstallazioneProdotto("Assente.exe"));
             File.Delete(Installato("ProdottoProva.exe"));
             Assert.Equal(a.Predefinita, FrmAggiorna.getCartellaInstallazioneProdotto("ProdottoProva.exe"));
+            a.Scrivi(Installato("ProdottoProva.exe"), "");
+            string chiave = "/etc/mono/registry/ClassesRoot/installer", spostata = chiave + "-spostata";
+            Directory.Move(chiave, spostata);
+            try
+            {
+                Assert.Equal(a.Predefinita, FrmAggiorna.getCartellaInstallazioneProdotto("ProdottoProva.exe"));
+            }
+            finally
+            {
+                Directory.Move(spostata, chiave);
+            }
         }
 
         [Fact]
@@ -101,6 +112,19 @@ namespace AggiornamentiFix.Tests
             Assert.Equal("r", File.ReadAllText(Installato("r.txt")));
             Assert.False(Directory.Exists(Installato("Assente")));
             Assert.Equal(3, a.Log().Split('\n').Count(r => r.Contains("aggiunto e aggiornato file->")));
+        }
+
+        [Fact]
+        public void CartellePatchMancanti_PassateAggiornamentoCompleto()
+        {
+            foreach (string c in new[] { "Aggiorna", "Aggiungi", "Esegui" })
+                Directory.Delete(Patch(c), true);
+            a.Scrivi(Patch("Moduli/m.txt"), "m");
+
+            using (var f = new FrmAggiorna(true))
+                Assert.StartsWith("AGGIORNAMENTO EFFETTUATO", f.Controls["button2"].Text);
+
+            Assert.Equal("m", File.ReadAllText(Installato("Moduli/m.txt")));
         }
 
         [Fact]
