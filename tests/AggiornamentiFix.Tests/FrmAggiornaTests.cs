@@ -62,7 +62,6 @@ namespace AggiornamentiFix.Tests
             Assert.Equal(a.Predefinita, FrmAggiorna.getCartellaInstallazioneProdotto("Assente.exe"));
             File.Delete(Installato("ProdottoProva.exe"));
             Assert.Equal(a.Predefinita, FrmAggiorna.getCartellaInstallazioneProdotto("ProdottoProva.exe"));
-            a.Scrivi(Installato("ProdottoProva.exe"), "");
             string chiave = "/etc/mono/registry/ClassesRoot/installer", spostata = chiave + "-spostata";
             Directory.Move(chiave, spostata);
             try
