@@ -165,9 +165,7 @@ namespace AggiornamentiRegistriTelematici
         private void aggiorna(string sottocartella, bool esegui)
         {
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            DirectoryInfo z = new DirectoryInfo(dir);
-            string dirpath = z.Name;
-            dirpath = dir + "\\" + sottocartella;
+            string dirpath = dir + "\\" + sottocartella;
             DirectoryInfo x = new DirectoryInfo(dirpath);
             if (!x.Exists)
                 return;
@@ -257,9 +255,7 @@ namespace AggiornamentiRegistriTelematici
         private void SottoCartelle(string sottocartella)
         {
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            DirectoryInfo z = new DirectoryInfo(dir);
-            string dirpath = z.Name;
-            dirpath = dir + "\\" + sottocartella;
+            string dirpath = dir + "\\" + sottocartella;
             DirectoryInfo x = new DirectoryInfo(dirpath);
 
 
@@ -267,7 +263,7 @@ namespace AggiornamentiRegistriTelematici
             {
                 // Throws if the patch folder does not exist. That is caught below, so a missing
                 // folder is passed over with no log entry.
-                string[] dirs = Directory.GetDirectories(dirpath);
+                Directory.GetDirectories(dirpath);
                 CopiaFileDellaCartella(x, CartellaInstallazioneProdotto);
             }
             catch (System.IO.IOException)
