@@ -96,9 +96,7 @@ namespace AggiornamentiRegistriTelematici
         }
         public static void LogContenuti(string messaggio)
         {
-            {
-                Log(messaggio);
-            }
+            Log(messaggio);
         }
         public static void Log(string messaggio)
         {
