@@ -164,12 +164,12 @@ namespace AggiornamentiRegistriTelematici
         {
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string dirpath = dir + "\\" + sottocartella;
-            DirectoryInfo x = new DirectoryInfo(dirpath);
-            if (!x.Exists)
+            DirectoryInfo cartellaFix = new DirectoryInfo(dirpath);
+            if (!cartellaFix.Exists)
                 return;
             
             //copia tutti i file nelle sottocartelle
-            foreach (FileInfo fi in x.GetFiles("*.*"))
+            foreach (FileInfo fi in cartellaFix.GetFiles("*.*"))
             {
                 try
                 {
@@ -227,8 +227,8 @@ namespace AggiornamentiRegistriTelematici
                     if (subkeyname.Contains(NomeEseguibileInstallato))
                     {
                         dirsepared = subkeyname.Replace("|", "\\");
-                        DirectoryInfo z = new DirectoryInfo(dirsepared);
-                        ris = z.Parent.FullName;
+                        DirectoryInfo percorsoExe = new DirectoryInfo(dirsepared);
+                        ris = percorsoExe.Parent.FullName;
                     }
                 }
             }
@@ -254,7 +254,7 @@ namespace AggiornamentiRegistriTelematici
         {
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string dirpath = dir + "\\" + sottocartella;
-            DirectoryInfo x = new DirectoryInfo(dirpath);
+            DirectoryInfo cartellaFix = new DirectoryInfo(dirpath);
 
 
             try
@@ -262,7 +262,7 @@ namespace AggiornamentiRegistriTelematici
                 // Throws if the patch folder does not exist. That is caught below, so a missing
                 // folder is passed over with no log entry.
                 Directory.GetDirectories(dirpath);
-                CopiaFileDellaCartella(x, CartellaInstallazioneProdotto);
+                CopiaFileDellaCartella(cartellaFix, CartellaInstallazioneProdotto);
             }
             catch (System.IO.IOException)
             {
@@ -273,10 +273,10 @@ namespace AggiornamentiRegistriTelematici
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             
             dir = dir + "\\" + sottocartella;
-            DirectoryInfo x = new DirectoryInfo(dir);
-            if (!x.Exists)
+            DirectoryInfo cartellaFix = new DirectoryInfo(dir);
+            if (!cartellaFix.Exists)
                 return;
-            CopiaTuttiFileDaCartellaPrincipaleFix(x, CartellaInstallazioneProdotto);
+            CopiaTuttiFileDaCartellaPrincipaleFix(cartellaFix, CartellaInstallazioneProdotto);
         }
         /// <summary>
         /// The target is chosen by the patch folder's own name, compared case-sensitively with the
@@ -284,9 +284,9 @@ namespace AggiornamentiRegistriTelematici
         /// patch folder are copied, and subfolders inside it are not. If no name matches, the
         /// folder is created under the root.
         /// </summary>
-        private void CopiaFileDellaCartella(DirectoryInfo x, string CartellaInstallazioneProdotto)
+        private void CopiaFileDellaCartella(DirectoryInfo cartellaFix, string CartellaInstallazioneProdotto)
         {
-            foreach (FileInfo fi in x.GetFiles("*.*"))
+            foreach (FileInfo fi in cartellaFix.GetFiles("*.*"))
             {
                 try
                 {
@@ -340,9 +340,9 @@ namespace AggiornamentiRegistriTelematici
         /// Flat copy that overwrites files in the install root. A failing file is logged and the
         /// rest still go.
         /// </summary>
-        private void CopiaTuttiFileDaCartellaPrincipaleFix(DirectoryInfo x, string CartellaInstallazioneProdotto)
+        private void CopiaTuttiFileDaCartellaPrincipaleFix(DirectoryInfo cartellaFix, string CartellaInstallazioneProdotto)
         {
-            foreach (FileInfo fi in x.GetFiles("*.*"))
+            foreach (FileInfo fi in cartellaFix.GetFiles("*.*"))
             {
                 try
                 {
